@@ -1,0 +1,12 @@
+namespace PeldeRex {
+    public partial class UserContactCard : System.Windows.Controls.UserControl {
+        /// <summary>
+        /// Sets the contact card's Source to the given address right after InitializeComponent
+        /// creates m_LyncControl.
+        /// </summary>
+        public UserContactCard(string userEmail) {
+            InitializeComponent();
+            ((Microsoft.Lync.Controls.ContactBase)m_LyncControl).Source = userEmail;
+        }
+    }
+}
