@@ -44,13 +44,14 @@ namespace ContactCardDesktop {
                 ContactManager contactManager = client.ContactManager;
 
                 GroupCollection groupCollection = contactManager.Groups;
-                // Walks every contact in every group by index, but nothing is collected into users
-                // or returned.
+                // Walks every contact in every group by index and collects each contact's Uri into
+                // users.
                 for (int j = 0; j < groupCollection.Count;++j) {
                     Group group = groupCollection[j];
 
                     for (int i = 0; i < group.Count; ++i) {
                         Contact contact = group[i];
+                        users.Add(contact.Uri);
                     }
                 }
         }
@@ -160,12 +161,12 @@ namespace ContactCardDesktop {
         // RemoteUserUri - URI kontakta kojem se salje poruka
 
         // Ova funkcija pronalazi postojecu ili otvara novu sesiju i salje poruku
-        public void sendMessage(String message) {
+        public void sendMessage(String userUri, String message) {
             automation = LyncClient.GetAutomation();
             client = LyncClient.GetClient(false);
-            // RemoteUserUri is cleared here, and the lookup and AddParticipant below use this
-            // value.
-            RemoteUserUri = "";
+            // The caller passes a bare address, as for contactStatus; the lookup and
+            // AddParticipant below use this value.
+            RemoteUserUri = "sip:" + userUri;
             ConversationManager conversationManager = client.ConversationManager;
             Conversation conversation = null;
 
@@ -217,7 +218,10 @@ namespace ContactCardDesktop {
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
-           
+            if (isLyncInstalled()) {
+                listContacts();
+                listBox1.ItemsSource = users;
+            }
         }
     }
 }
