@@ -447,14 +447,15 @@ namespace SharePointClient
                         nameSet.Add(f.Name);
 
                         string serverRelativeUrl = Uri.EscapeUriString(Globals.g_spDataMap[spKey].ctx.Url + folder + "/" + f.Name);
-                        // For a subsite, the file URL is rebuilt with the subsite's relative URL,
-                        // which costs one extra round trip per file.
+                        // For a subsite, the file URL is rebuilt from the scheme and host of the
+                        // site URL and the subsite's server-relative URL, which costs one extra
+                        // round trip per file.
                         if (web != Globals.g_spDataMap[spKey].ctx.Web)
                         {
                             string relativeUrl, title, message;
                             if (GetServerRelativeUrlAndTitle(web, out relativeUrl, out title, out message))
                             {
-                                serverRelativeUrl = Uri.EscapeUriString(Globals.g_spDataMap[spKey].ctx.Url + relativeUrl + folder + "/" + f.Name);
+                                serverRelativeUrl = Uri.EscapeUriString(new Uri(Globals.g_spDataMap[spKey].ctx.Url).GetLeftPart(UriPartial.Authority) + relativeUrl + folder + "/" + f.Name);
                             }
                         }
 

@@ -12,5 +12,13 @@ namespace SharePointClient.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://login.microsoftonline.com/extSTS.srf")]
+        public string SignInUrl {
+            get {
+                return ((string)(this["SignInUrl"]));
+            }
+        }
     }
 }
