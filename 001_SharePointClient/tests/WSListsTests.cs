@@ -17,6 +17,26 @@ namespace SharePointClient.Tests
             return names.Select((name, i) => types[i] + " " + name + " " + urls[i]).OrderBy(entry => entry).ToArray();
         }
 
+        /// <summary>
+        /// Connects and lists the libraries first, as a caller does before the file calls.
+        /// </summary>
+        private static WSLists Browsed()
+        {
+            WSLists lists = SiteFixture.Connect();
+            string[] libraries;
+            string error;
+            Assert.True(lists.GetDocumentLibraries(out libraries, out error), error);
+            return lists;
+        }
+
+        private static int MinorVersion(ILists lists, string url)
+        {
+            int versioningType, minor;
+            string error;
+            Assert.True(lists.GetVersioningTypeForFile(url, out versioningType, out minor, out error), error);
+            return minor;
+        }
+
         [Fact]
         public void InitializeConnectsWithADomainCredential()
         {
@@ -85,6 +105,62 @@ namespace SharePointClient.Tests
             Assert.Equal("/sites/team/sub", url);
             Assert.Equal("Sub", title);
             Assert.Equal(new[] { "1 Plan.txt " + SiteFixture.SiteUrl + "/sub/Docs/Plan.txt" }, Content(sub, "/Docs"));
+        }
+
+        [Fact]
+        public void CheckoutFileChecksTheFileOutOnce()
+        {
+            string url = SiteFixture.SiteUrl + "/Policies/Policy.txt", error;
+            WSLists lists = Browsed();
+            Assert.True(lists.CheckoutFile(url, "", "", out error), error);
+            Assert.False(lists.CheckoutFile(url, "", "", out error));
+            Assert.Contains("checked out", error);
+        }
+
+        [Fact]
+        public void CheckInFileRaisesTheVersionByItsType()
+        {
+            string url = SiteFixture.SiteUrl + "/Shared%20Documents/Sub/Inner.txt", error;
+            WSLists lists = Browsed();
+            Assert.True(lists.CheckoutFile(url, "", "", out error), error);
+            Assert.True(lists.CheckInFile(url, "minor", "0", out error), error);
+            Assert.Equal(1, MinorVersion(lists, url));
+            Assert.True(lists.CheckoutFile(url, "", "", out error), error);
+            Assert.True(lists.CheckInFile(url, "major", "1", out error), error);
+            Assert.Equal(0, MinorVersion(lists, url));
+        }
+
+        [Fact]
+        public void CheckInOfAFileNotCheckedOutReturnsTheServersMessage()
+        {
+            string error;
+            Assert.False(Browsed().CheckInFile(SiteFixture.SiteUrl + "/Shared%20Documents/Read%20Me.txt", "", "1", out error));
+            Assert.Contains("is not checked out", error);
+        }
+
+        [Fact]
+        public void NonNumericCheckinTypeReturnsFalse()
+        {
+            string url = SiteFixture.SiteUrl + "/Archive/Old.txt", error;
+            WSLists lists = Browsed();
+            Assert.True(lists.CheckoutFile(url, "", "", out error), error);
+            Assert.False(lists.CheckInFile(url, "", "major", out error));
+            Assert.True(lists.CheckInFile(url, "", "1", out error), error);
+        }
+
+        [Theory]
+        [InlineData("/Shared%20Documents/Read%20Me.txt", true, 0, 0)]
+        [InlineData("/Policies/Policy.txt", true, 1, -1)]
+        [InlineData("/Archive/Old.txt", true, 2, -1)]
+        [InlineData("/Elsewhere/Note.txt", false, -1, -1)]
+        public void GetVersioningTypeForFile(string path, bool found, int expectedType, int expectedMinor)
+        {
+            int versioningType, minor;
+            string error;
+            Assert.Equal(found, Browsed().GetVersioningTypeForFile(SiteFixture.SiteUrl + path, out versioningType, out minor, out error));
+            Assert.Equal("", error);
+            Assert.Equal(expectedType, versioningType);
+            Assert.Equal(expectedMinor, minor);
         }
     }
 }

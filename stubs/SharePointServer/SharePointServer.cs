@@ -247,7 +247,7 @@ namespace SharePointServer
                         throw new HttpError(400, "The file \"" + url + "\" is checked out for editing.");
                     }
                     state.CheckedOut = true;
-                    return null;
+                    return new { };
                 case "checkin":
                     state = State(url);
                     if (!state.CheckedOut)
@@ -258,7 +258,7 @@ namespace SharePointServer
                     string type = request.QueryString["type"];
                     if (type == "0") state.Minor++;
                     else if (type == "1") { state.Major++; state.Minor = 0; }
-                    return null;
+                    return new { };
             }
             throw new HttpError(404, "No such call: " + call);
         }
