@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using SharePointClient;
 
 namespace Example
@@ -13,6 +14,14 @@ namespace Example
             ILists site = new WSLists();
             site.Initialize("", 0, "", "", args[1], args[2], "", args[0]);
             Browse(site, "");
+
+            ICopy copy = new WSCopy();
+            copy.Initialize("", 0, "", "", args[1], args[2], "", args[0]);
+            string local = Path.GetTempFileName(), url = args[0] + "/Shared%20Documents/Example.txt", error;
+            int errorCode;
+            File.WriteAllText(local, "Uploaded by the example.");
+            Console.WriteLine("Upload to " + url + ": " + (copy.UploadFile(url, local, out error, out errorCode) ? "done" : error));
+            Console.WriteLine("Download: " + (copy.DownloadFile(url, local + ".copy", out error) ? File.ReadAllText(local + ".copy") : error));
         }
 
         private static void Browse(ILists site, string indent)

@@ -30,7 +30,7 @@ namespace SharePointClient
         /// Used as the key into Globals.g_spDataMap. Instances that copy these three fields, such
         /// as the subsite instances built in GetSubSites, share the same context entry.
         /// </summary>
-        private string SharePointKey
+        internal string SharePointKey
         {
             get
             {
