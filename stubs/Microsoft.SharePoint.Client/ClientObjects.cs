@@ -29,7 +29,10 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class ClientObjectCollection<T> : ClientObject, IEnumerable<T>
+    /// <summary>
+    /// Makes an item of each entry of the answer with create, then fills it from that entry.
+    /// </summary>
+    public class ClientObjectCollection<T> : ClientObject, IEnumerable<T> where T : ClientObject
     {
         private readonly Func<IDictionary<string, object>, T> m_create;
         private List<T> m_items = new List<T>();
@@ -42,7 +45,12 @@ namespace Microsoft.SharePoint.Client
 
         internal override void Fill(object data)
         {
-            m_items = ((object[])data).Select(item => m_create((IDictionary<string, object>)item)).ToList();
+            m_items = ((object[])data).Cast<IDictionary<string, object>>().Select(values =>
+            {
+                T item = m_create(values);
+                item.Fill(values);
+                return item;
+            }).ToList();
         }
 
         public IEnumerator<T> GetEnumerator() { return m_items.GetEnumerator(); }
@@ -94,12 +102,8 @@ namespace Microsoft.SharePoint.Client
 
     public class WebCollection : ClientObjectCollection<Web>
     {
-        internal WebCollection(Web web) : base(web, "webs", values =>
-        {
-            Web sub = new Web(web.Context, new Uri(new Uri(web.Context.Url), (string)values["ServerRelativeUrl"]).AbsoluteUri);
-            sub.Fill(values);
-            return sub;
-        })
+        internal WebCollection(Web web) : base(web, "webs",
+            values => new Web(web.Context, new Uri(new Uri(web.Context.Url), (string)values["ServerRelativeUrl"]).AbsoluteUri))
         { }
     }
 
@@ -134,12 +138,7 @@ namespace Microsoft.SharePoint.Client
 
     public class ListCollection : ClientObjectCollection<List>
     {
-        internal ListCollection(Web web) : base(web, "lists", values =>
-        {
-            List list = new List(web, (string)values["Title"]);
-            list.Fill(values);
-            return list;
-        })
+        internal ListCollection(Web web) : base(web, "lists", values => new List(web, (string)values["Title"]))
         { }
 
         public List GetByTitle(string title)
@@ -148,19 +147,23 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class ListItem
+    public class ListItem : ClientObject
     {
-        public FileSystemObjectType FileSystemObjectType { get; internal set; }
-        public Dictionary<string, object> FieldValues { get; internal set; }
+        internal ListItem(Web web) : base(web, null) { }
+
+        public FileSystemObjectType FileSystemObjectType { get; private set; }
+        public Dictionary<string, object> FieldValues { get; private set; }
+
+        internal override void Fill(object data)
+        {
+            FieldValues = new Dictionary<string, object>((IDictionary<string, object>)data);
+            FileSystemObjectType = (FileSystemObjectType)(int)FieldValues["FileSystemObjectType"];
+        }
     }
 
     public class ListItemCollection : ClientObjectCollection<ListItem>
     {
-        internal ListItemCollection(Web web, string path) : base(web, path, values => new ListItem
-        {
-            FileSystemObjectType = (FileSystemObjectType)(int)values["FileSystemObjectType"],
-            FieldValues = new Dictionary<string, object>(values)
-        })
+        internal ListItemCollection(Web web, string path) : base(web, path, values => new ListItem(web))
         { }
     }
 
@@ -168,18 +171,8 @@ namespace Microsoft.SharePoint.Client
     {
         internal Folder(Web web, string url) : base(web, Query("folder?url", url))
         {
-            Files = new ClientObjectCollection<File>(web, Query("files?url", url), values =>
-            {
-                File file = new File(web, (string)values["ServerRelativeUrl"]);
-                file.Fill(values);
-                return file;
-            });
-            Folders = new ClientObjectCollection<Folder>(web, Query("folders?url", url), values =>
-            {
-                Folder folder = new Folder(web, (string)values["ServerRelativeUrl"]);
-                folder.Fill(values);
-                return folder;
-            });
+            Files = new ClientObjectCollection<File>(web, Query("files?url", url), values => new File(web, (string)values["ServerRelativeUrl"]));
+            Folders = new ClientObjectCollection<Folder>(web, Query("folders?url", url), values => new Folder(web, (string)values["ServerRelativeUrl"]));
         }
 
         public string Name { get; private set; }
