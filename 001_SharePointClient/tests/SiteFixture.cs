@@ -4,7 +4,7 @@ using System.IO;
 using SharePointClient;
 using Xunit;
 
-// Globals hold one connection per process, so the tests run one at a time.
+// Globals are shared by the whole process, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SharePointClient.Tests

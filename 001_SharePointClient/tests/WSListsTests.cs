@@ -38,10 +38,12 @@ namespace SharePointClient.Tests
         }
 
         [Fact]
-        public void InitializeConnectsWithADomainCredential()
+        public void InitializeConnectsWithADomainCredentialAndKeepsEarlierConnections()
         {
             string url, title, error;
-            Assert.True(SiteFixture.Connect(domain: "CONTOSO").GetServerRelativeUrlAndTitle(out url, out title, out error), error);
+            WSLists lists = SiteFixture.Connect(domain: "CONTOSO");
+            new WSLists().Initialize("", 0, "", "", "alice", "secret", "", SiteFixture.SiteUrl + "/sub");
+            Assert.True(lists.GetServerRelativeUrlAndTitle(out url, out title, out error), error);
         }
 
         [Fact]

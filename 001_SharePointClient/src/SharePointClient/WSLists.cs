@@ -69,10 +69,7 @@ namespace SharePointClient
                     WebRequest.DefaultWebProxy = Globals.g_proxy;
                 }
 
-                // The map holds one connection at a time. Initializing with a new key drops every
-                // other instance's entry, and their later lookups by key then fail.
-                Globals.g_spDataMap.Clear();
-
+                // The map keeps every instance's entry; an instance with the same key shares it.
                 if (!Globals.g_spDataMap.ContainsKey(spKey))
                 {
                     ClientContext spContext = null;
