@@ -25,11 +25,11 @@ namespace SharePointClient.Tests
                 + "{\"Title\": \"Documents\", \"Url\": \"Shared Documents\", \"BaseTemplate\": 101, \"EnableVersioning\": true, \"EnableMinorVersions\": true},"
                 + "{\"Title\": \"Tasks\", \"Url\": \"Lists/Tasks\", \"BaseTemplate\": 107},"
                 + "{\"Title\": \"Policies\", \"Url\": \"Policies\", \"BaseTemplate\": 101, \"EnableVersioning\": true},"
-                + "{\"Title\": \"Archive\", \"Url\": \"Archive\", \"BaseTemplate\": 101}]}");
+                + "{\"Title\": \"Archive\", \"Url\": \"teamArchive\", \"BaseTemplate\": 101}]}");
             Write("Shared Documents/Read Me.txt", "read me");
             Write("Shared Documents/Sub/Inner.txt", "inner");
             Write("Policies/Policy.txt", "policy");
-            Write("Archive/Old.txt", "old");
+            Write("teamArchive/Old.txt", "old");
             Write("sub/web.json", "{\"Title\": \"Sub\", \"Lists\": [{\"Title\": \"Docs\", \"Url\": \"Docs\", \"BaseTemplate\": 101}]}");
             Write("sub/Docs/Plan.txt", "plan");
             m_server = new SharePointServer.SharePointServer(Folder, SiteUrl, "alice", "secret");

@@ -15,7 +15,7 @@ namespace SharePointClient.Tests
         [Fact]
         public void UploadThenDownloadGivesTheSameBytes()
         {
-            string local = Path.GetTempFileName(), url = SiteFixture.SiteUrl + "/Archive/New%20File.bin", error;
+            string local = Path.GetTempFileName(), url = SiteFixture.SiteUrl + "/teamArchive/New%20File.bin", error;
             int errorCode;
             System.IO.File.WriteAllBytes(local, new byte[] { 0, 1, 2, 254, 255 });
             Assert.True(Connect().UploadFile(url, local, out error, out errorCode), error);
@@ -28,7 +28,7 @@ namespace SharePointClient.Tests
         public void DownloadOfAMissingFileGivesFalse()
         {
             string error;
-            Assert.False(Connect().DownloadFile(SiteFixture.SiteUrl + "/Archive/Missing.txt", Path.GetTempFileName(), out error));
+            Assert.False(Connect().DownloadFile(SiteFixture.SiteUrl + "/teamArchive/Missing.txt", Path.GetTempFileName(), out error));
         }
 
         [Fact]
@@ -36,7 +36,7 @@ namespace SharePointClient.Tests
         {
             string error;
             int errorCode;
-            Assert.False(Connect().UploadFile(SiteFixture.SiteUrl + "/Archive/A.txt", "/no/such/file.txt", out error, out errorCode));
+            Assert.False(Connect().UploadFile(SiteFixture.SiteUrl + "/teamArchive/A.txt", "/no/such/file.txt", out error, out errorCode));
             Assert.Equal(-1, errorCode);
             Assert.False(Connect().UploadFile(SiteFixture.SiteUrl + "/NoLibrary/A.txt", Path.GetTempFileName(), out error, out errorCode));
             Assert.Equal(404, errorCode);

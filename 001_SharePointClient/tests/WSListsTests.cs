@@ -78,7 +78,7 @@ namespace SharePointClient.Tests
             string[] libraries;
             string error;
             Assert.True(SiteFixture.Connect().GetDocumentLibraries(out libraries, out error), error);
-            Assert.Equal(new[] { "Documents;Shared Documents", "Policies;Policies", "Archive;Archive" }, libraries);
+            Assert.Equal(new[] { "Documents;Shared Documents", "Policies;Policies", "Archive;teamArchive" }, libraries);
         }
 
         [Theory]
@@ -143,7 +143,7 @@ namespace SharePointClient.Tests
         [Fact]
         public void NonNumericCheckinTypeReturnsFalse()
         {
-            string url = SiteFixture.SiteUrl + "/Archive/Old.txt", error;
+            string url = SiteFixture.SiteUrl + "/teamArchive/Old.txt", error;
             WSLists lists = Browsed();
             Assert.True(lists.CheckoutFile(url, "", "", out error), error);
             Assert.False(lists.CheckInFile(url, "", "major", out error));
@@ -153,7 +153,7 @@ namespace SharePointClient.Tests
         [Theory]
         [InlineData("/Shared%20Documents/Read%20Me.txt", true, 0, 0)]
         [InlineData("/Policies/Policy.txt", true, 1, -1)]
-        [InlineData("/Archive/Old.txt", true, 2, -1)]
+        [InlineData("/teamArchive/Old.txt", true, 2, -1)]
         [InlineData("/Elsewhere/Note.txt", false, -1, -1)]
         public void GetVersioningTypeForFile(string path, bool found, int expectedType, int expectedMinor)
         {

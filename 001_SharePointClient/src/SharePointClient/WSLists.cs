@@ -7,6 +7,7 @@ using System.IO;
 using System.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint.Client;
 using System.Runtime.InteropServices;
 using MSDN.Samples.ClaimsAuth;
@@ -360,9 +361,8 @@ namespace SharePointClient
 
             foreach (string s in query)
             {
-                // Replace removes every occurrence of "/" plus the segment text, not only the
-                // first one.
-                serverSubstr = serverSubstr.Replace("/" + s, "");
+                // Removes every occurrence of "/" plus the whole segment, not only the first one.
+                serverSubstr = Regex.Replace(serverSubstr, "/" + Regex.Escape(s) + "(?=/|$)", "");
             }
 
             return serverSubstr;
