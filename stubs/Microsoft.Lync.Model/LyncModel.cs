@@ -60,7 +60,15 @@ namespace Microsoft.Lync.Model.Conversation
 
     public class Modality
     {
+        public event EventHandler<ModalityActionAvailabilityChangedEventArgs> ActionAvailabilityChanged;
+
         public bool CanInvoke(ModalityAction action) { return false; }
+    }
+
+    public class ModalityActionAvailabilityChangedEventArgs : EventArgs
+    {
+        public ModalityAction Action { get; set; }
+        public bool IsAvailable { get; set; }
     }
 
     public class InstantMessageModality : Modality

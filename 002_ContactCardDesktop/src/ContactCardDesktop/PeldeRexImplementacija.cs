@@ -206,9 +206,19 @@ namespace ContactCardDesktop {
             IDictionary<InstantMessageContentType, string> dictionary = new Dictionary<InstantMessageContentType, string>();
             dictionary.Add(InstantMessageContentType.PlainText, message);
             // If the modality cannot send yet, for example right after a new conversation is
-            // created, the message is not queued and is lost.
+            // created, the message is sent once sending becomes available.
             if (modality.CanInvoke(ModalityAction.SendInstantMessage)) {
                 modality.BeginSendMessage(dictionary, SendMessageCallback, modality);
+            }
+            else {
+                EventHandler<ModalityActionAvailabilityChangedEventArgs> sendWhenAvailable = null;
+                sendWhenAvailable = (sender, e) => {
+                    if (e.Action == ModalityAction.SendInstantMessage && e.IsAvailable) {
+                        modality.ActionAvailabilityChanged -= sendWhenAvailable;
+                        modality.BeginSendMessage(dictionary, SendMessageCallback, modality);
+                    }
+                };
+                modality.ActionAvailabilityChanged += sendWhenAvailable;
             }
             if (client != null)
                 Console.WriteLine("IMAM CLIENT");
