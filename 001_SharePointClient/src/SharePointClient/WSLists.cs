@@ -284,7 +284,7 @@ namespace SharePointClient
                 Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
                 foreach (List list in web.Lists)
                 {
-                    if (Convert.ToInt32(list.BaseTemplate) == 101)
+                    if (list.BaseTemplate == 101)
                     {
                         Globals.g_spDataMap[spKey].ctx.Load(list.RootFolder);
                         Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
@@ -378,7 +378,7 @@ namespace SharePointClient
                 Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
                 foreach (List list in web.Lists)
                 {
-                    if (Convert.ToInt32(list.BaseTemplate) == 101)
+                    if (list.BaseTemplate == 101)
                     {
                         Globals.g_spDataMap[spKey].ctx.Load(list.RootFolder);
                         Globals.g_spDataMap[spKey].ctx.ExecuteQuery();
