@@ -2,10 +2,8 @@
 // here: a plain control that holds the contact's address and draws nothing.
 namespace Microsoft.Lync.Controls
 {
-    public class ContactBase : System.Windows.Controls.Control
+    public class ContactCard : System.Windows.Controls.Control
     {
         public string Source { get; set; }
     }
-
-    public class ContactCard : ContactBase { }
 }

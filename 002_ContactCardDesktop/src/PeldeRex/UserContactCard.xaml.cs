@@ -6,7 +6,7 @@ namespace PeldeRex {
         /// </summary>
         public UserContactCard(string userEmail) {
             InitializeComponent();
-            ((Microsoft.Lync.Controls.ContactBase)m_LyncControl).Source = userEmail;
+            m_LyncControl.Source = userEmail;
         }
     }
 }
