@@ -171,12 +171,12 @@ namespace ContactCardDesktop {
             Conversation conversation = null;
 
             
-            IList<Conversation> conversationco = conversationManager.Conversations;
+            IList<Conversation> conversations = conversationManager.Conversations;
             bool found = false;
             // Stops at the first matching conversation; with several matches the earliest in the
             // list wins.
-            for (int i = 0; i < conversationco.Count && found == false;++i) {
-                Conversation con = conversationco[i];
+            for (int i = 0; i < conversations.Count && found == false;++i) {
+                Conversation con = conversations[i];
                 IList<Participant> participants = con.Participants;
                     // Only two-party conversations count, and index 1 is taken as the remote side,
                     // with index 0 assumed to be the local user.
